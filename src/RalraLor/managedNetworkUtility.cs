@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Reflection;
 
 using System.IO;
+using System.Diagnostics;
 using Microsoft.Win32;
 using EventLogManaged;
 
