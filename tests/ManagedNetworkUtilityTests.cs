@@ -31,15 +31,24 @@ namespace RalraLor.Tests
         [Fact]
         public void AddPrivateMacFromFileReadsTheFixedFile()
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight");
-            bool existed = Directory.Exists(folder);
-            Directory.CreateDirectory(Path.Combine(folder, "Application Services"));
-            File.WriteAllText(Path.Combine(folder, "Application Services", "privateMAC.txt"), "02:00:00:00:00:07\n");
-            try
+            WithPrivateMacFile("02:00:00:00:00:07\n", () =>
             {
                 var list = new List<string>();
                 Assert.True(ManagedNetworkUtility.AddPrivateMacFromFile(list));
                 Assert.Equal(new[] { "02:00:00:00:00:07" }, list);
+            });
+        }
+
+        // Runs body with the fixed private MAC file, under the common application data folder, in place.
+        internal static void WithPrivateMacFile(string text, Action body)
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Keysight");
+            bool existed = Directory.Exists(folder);
+            Directory.CreateDirectory(Path.Combine(folder, "Application Services"));
+            File.WriteAllText(Path.Combine(folder, "Application Services", "privateMAC.txt"), text);
+            try
+            {
+                body();
             }
             finally
             {
