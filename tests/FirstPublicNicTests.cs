@@ -83,5 +83,19 @@ namespace RalraLor.Tests
             Assert.False(ManagedNetworkUtility.Update(false, "10.1.2.3", "255.255.0.0", null, null, null, null, null, null));
             Assert.Equal(new[] { Public }, File.ReadAllLines(repository));
         }
+
+        [Fact]
+        public void UpdateSetsAValidComputerName()
+        {
+            string nameFile = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("COMPUTERNAME_FILE", nameFile);
+            File.WriteAllLines(repository, new string[0]);
+
+            Assert.True(ManagedNetworkUtility.Update(true, null, null, null, null, null, null, null, "lab-host-7"));
+            Assert.Equal("lab-host-7\n", File.ReadAllText(nameFile));
+            Assert.False(ManagedNetworkUtility.Update(true, null, null, null, null, null, null, null, "bad name!"));
+            Assert.Equal("lab-host-7\n", File.ReadAllText(nameFile));
+            File.Delete(nameFile);
+        }
     }
 }
