@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -53,6 +54,25 @@ namespace RalraLor.Tests
 
             File.WriteAllLines(repository, new[] { BuiltInPrivate });
             Assert.Empty(Indexes());
+        }
+
+        [Fact]
+        public void LogsManagementExceptionsOfEitherPassAsWarnings()
+        {
+            const string withoutMac = Config + "Index=6 IPEnabled=TRUE";
+            string[] found = null;
+
+            File.WriteAllLines(repository, new[] { Public, withoutMac });
+            EventLogEntry[] entries = ManagedNetworkUtilityTests.NewEntries(() => found = Indexes());
+            Assert.Equal(new[] { "4" }, found);
+            Assert.Contains(entries, e => e.EntryType == EventLogEntryType.Warning
+                && e.Message.Contains("Caught Management Exception in the second iteration:\nNot found: MacAddress"));
+
+            File.WriteAllLines(repository, new[] { withoutMac, Public });
+            entries = ManagedNetworkUtilityTests.NewEntries(() => found = Indexes());
+            Assert.Empty(found);
+            Assert.Contains(entries, e => e.EntryType == EventLogEntryType.Warning
+                && e.Message.Contains("Caught Management Exception in the first iteration:\nNot found: MacAddress"));
         }
 
         [Fact]

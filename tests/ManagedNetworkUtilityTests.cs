@@ -76,10 +76,7 @@ namespace RalraLor.Tests
         {
             string message = "test entry " + Guid.NewGuid();
             DateTime before = DateTime.Now.AddSeconds(-1);
-            ManagedNetworkUtility.WriteLogEntry(message);
-
-            var log = new EventLog("Application");
-            EventLogEntry[] entries = log.Entries.Cast<EventLogEntry>().Where(e => e.Message.EndsWith(message)).ToArray();
+            EventLogEntry[] entries = NewEntries(() => ManagedNetworkUtility.WriteLogEntry(message));
             Assert.Single(entries);
             Assert.Equal(EventLogEntryType.Information, entries[0].EntryType);
 
@@ -88,6 +85,15 @@ namespace RalraLor.Tests
             Assert.Equal(2, parts.Length);
             Assert.InRange(DateTime.Parse(parts[0]), before, DateTime.Now);
             Assert.Equal(Environment.NewLine + Environment.NewLine + message, parts[1]);
+        }
+
+        // The entries that action writes to the event log.
+        internal static EventLogEntry[] NewEntries(Action action)
+        {
+            var log = new EventLog("Application");
+            int count = log.Entries.Count;
+            action();
+            return log.Entries.Cast<EventLogEntry>().Skip(count).ToArray();
         }
     }
 }

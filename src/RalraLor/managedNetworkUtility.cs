@@ -334,7 +334,7 @@ namespace RalraLor
             {
                 EventLogHelper.WriteEntry
                     (
-                    "Caught Management Exception in the first iteration:/n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
+                    "Caught Management Exception in the first iteration:\n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
                     EventLogEntryType.Warning,
                     (int)EventId.NetworkAdapterFailure
                     );
@@ -386,7 +386,7 @@ namespace RalraLor
             catch (ManagementException mgtExc)
             {
                 EventLogHelper.WriteEntry(
-                    "Caught Management Exception in the second iteration:/n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
+                    "Caught Management Exception in the second iteration:\n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
                     EventLogEntryType.Warning,
                     (int)EventId.NetworkAdapterFailure);
 
