@@ -97,11 +97,14 @@ namespace RalraLor.Tests
         }
 
         [Fact]
-        public void UpdateWithoutAGatewayFailsAndChangesNothing()
+        public void UpdateWithoutAGatewayOrWithARejectedOneFails()
         {
             File.WriteAllLines(repository, new[] { Public });
             Assert.False(ManagedNetworkUtility.Update(false, "10.1.2.3", "255.255.0.0", null, null, null, null, null, null));
+            Assert.False(ManagedNetworkUtility.Update(false, "10.1.2.3", "255.0.255.0", "10.1.0.1", null, null, null, null, null));
             Assert.Equal(new[] { Public }, File.ReadAllLines(repository));
+            Assert.False(ManagedNetworkUtility.Update(false, "10.1.2.3", "255.255.0.0", "10.1.0.300", null, null, null, null, null));
+            Assert.DoesNotContain("DefaultIPGateway", File.ReadAllText(repository));
         }
 
         [Fact]

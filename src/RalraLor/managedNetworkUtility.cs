@@ -408,8 +408,9 @@ namespace RalraLor
         /// <summary>
         /// Applies the settings to every object from GetManagementObjectsForFirstPublicNic. With
         /// dhcp false, the address, subnet and gateway must all be non-null, or
-        /// InvalidOperationException is thrown before that adapter is changed. A null DNS or WINS
-        /// primary leaves that setting untouched.
+        /// InvalidOperationException is thrown before that adapter is changed; it is thrown too when
+        /// WMI rejects the address, subnet or gateway. A null DNS or WINS primary leaves that
+        /// setting untouched.
         /// </summary>
         public static unsafe void Update_Real(
             Boolean dhcp, string ipAddress, string subnet, string gateway, string dnsServer1,
@@ -435,7 +436,10 @@ namespace RalraLor
 
                         paramList[0] = address;
                         paramList[1] = subnets;
-                        o.InvokeMethod("EnableStatic", paramList);
+                        // WMI returns 0, or 1 when a reboot is needed, on success; any other code is a failure.
+                        uint result = (uint)o.InvokeMethod("EnableStatic", paramList);
+                        if (result > 1)
+                            throw new InvalidOperationException(String.Format("EnableStatic failed with return value {0}", result));
 
                         ushort[] costMetrics = new ushort[1];
                         // The address array is reused for the single gateway, with a cost metric
@@ -444,7 +448,9 @@ namespace RalraLor
                         costMetrics[0] = 1;
                         paramList[0] = address;
                         paramList[1] = costMetrics;
-                        o.InvokeMethod("SetGateways", paramList);
+                        result = (uint)o.InvokeMethod("SetGateways", paramList);
+                        if (result > 1)
+                            throw new InvalidOperationException(String.Format("SetGateways failed with return value {0}", result));
                     }
                     else
                     {

@@ -7,6 +7,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 
 namespace System.Management
@@ -132,18 +134,26 @@ namespace System.Management
 
         /// <summary>
         /// Runs a method of Win32_NetworkAdapterConfiguration on this instance, writes the
-        /// repository back and returns 0, as WMI does on success.
+        /// repository back and returns 0, as WMI does on success. EnableStatic and SetGateways
+        /// change nothing and return WMI's code for an invalid IP address (70), subnet mask (66)
+        /// or gateway (71).
         /// </summary>
         public object InvokeMethod(string methodName, object[] args)
         {
             switch (methodName)
             {
                 case "EnableStatic":
+                    if (!((string[])args[0]).All(IsAddress))
+                        return 70u;
+                    if (!((string[])args[1]).All(IsSubnetMask))
+                        return 66u;
                     Set("IPAddress", args[0]);
                     Set("IPSubnet", args[1]);
                     Set("DHCPEnabled", "false");
                     break;
                 case "SetGateways":
+                    if (!((string[])args[0]).All(IsAddress))
+                        return 71u;
                     Set("DefaultIPGateway", args[0]);
                     Set("GatewayCostMetric", args[1]);
                     break;
@@ -172,6 +182,21 @@ namespace System.Management
         {
             Array array = value as Array;
             properties[name] = array == null ? value : array.Clone();
+        }
+
+        private static bool IsAddress(string text)
+        {
+            IPAddress address;
+            return IPAddress.TryParse(text, out address) && address.AddressFamily == AddressFamily.InterNetwork;
+        }
+
+        // A mask is ones then zeros: its complement plus one is a power of two.
+        private static bool IsSubnetMask(string text)
+        {
+            if (!IsAddress(text))
+                return false;
+            uint inverse = ~(uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(text).GetAddressBytes(), 0));
+            return (inverse & (inverse + 1)) == 0;
         }
 
         internal static string Format(object value)
