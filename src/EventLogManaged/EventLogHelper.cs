@@ -20,9 +20,9 @@ namespace EventLogManaged
         //get the name of the exe file without the extension
         internal static string GetProcessName()
         {
-            // The extension is stripped twice, so "tool.vshost.exe" becomes "tool"; any ".vshost"
-            // still left is removed where the source name is built.
-            return Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]));
+            // Only the extension is stripped, so "tool.vshost.exe" becomes "tool.vshost"; the
+            // ".vshost" is removed where the source name is built.
+            return Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
         }
 
         //lock the static objects that we use to avoid race conditions
@@ -80,8 +80,10 @@ namespace EventLogManaged
                     {
                         if (s_eventLog == null)
                         {
-                            s_eventLog = new EventLog();
-                            s_eventLog.Source = SourceName;
+                            // Published only once its Source is set, as later reads skip the lock.
+                            EventLog eventLog = new EventLog();
+                            eventLog.Source = SourceName;
+                            s_eventLog = eventLog;
                         }
                     }
                     finally
