@@ -90,6 +90,7 @@ namespace RalraLor
                     RegistryKey instanceInterface = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath, true);
 
                     instanceInterface.SetValue("RegistrationEnabled", newValue);
+                    instanceInterface.Close();
                 }
             }
             catch (System.Reflection.TargetInvocationException ex)
