@@ -97,7 +97,7 @@ namespace RalraLor.Tests
         }
 
         [Fact]
-        public void UpdateWithoutAGatewayOrWithARejectedOneFails()
+        public void UpdateWithoutAGatewayOrWithARejectedSettingFails()
         {
             File.WriteAllLines(repository, new[] { Public });
             Assert.False(ManagedNetworkUtility.Update(false, "10.1.2.3", "255.255.0.0", null, null, null, null, null, null));
