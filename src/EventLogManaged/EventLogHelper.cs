@@ -115,7 +115,7 @@ namespace EventLogManaged
 
             try
             {
-                StandardEventLog.WriteEntry(msg.ToString(), (System.Diagnostics.EventLogEntryType)type, eventId);
+                StandardEventLog.WriteEntry(msg.ToString(), type, eventId);
             }
             catch (Win32Exception ex)
             {

@@ -34,7 +34,7 @@ namespace RalraLor
             {
                 EventLogHelper.WriteEntry(
                     "Failed in EnableDynamicDns obtaining main management object",
-                    EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                    EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                 return false;
             }
 
@@ -50,7 +50,7 @@ namespace RalraLor
                 {
                     EventLogHelper.WriteEntry(
                     "Failed in EnableDynamicDns obtaining Enabled Network Adapters",
-                    EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                    EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                     return false;
                 }
 
@@ -62,7 +62,7 @@ namespace RalraLor
                 {
                     EventLogHelper.WriteEntry(
                         "Failed in EnableDynamicDns obtaining Enumerator",
-                        EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                        EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                     return false;
                 }
 
@@ -79,7 +79,7 @@ namespace RalraLor
                     {
                         EventLogHelper.WriteEntry(
                             "Failed in EnableDynamicDns, grabbing the card SettingID",
-                            EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                            EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                         return false;
                     }
 
@@ -97,7 +97,7 @@ namespace RalraLor
             {
                 EventLogHelper.WriteEntry(
                     "Failed in EnableDynamicDns, TargetInvocation exception, " + ex.ToString(),
-                    EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                    EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                 return false;
             }
             //search for the settingID, grab the value, 
@@ -277,14 +277,14 @@ namespace RalraLor
 			if(AddPrivateMacFromFile(privateMacAddresses))
 				{
 					s= "Private MAC address file found and read.";
-					EventLogHelper.WriteEntry(s, EventLogEntryType.Information, (int)EventId.NetworkAdapterInformation);
+					EventLogHelper.WriteEntry(s, EventLogEntryType.Information, EventId.NetworkAdapterInformation);
 				}
 
 		    }
 		    catch (System.IO.IOException e ) 
 		     {
 		    		EventLogHelper.WriteEntry("Private MAC address file exists but an exception occured during the read. " + e.ToString(),
-					EventLogEntryType.Warning, (int)EventId.NetworkAdapterInformation );
+					EventLogEntryType.Warning, EventId.NetworkAdapterInformation );
 		     } 
 
 
@@ -337,13 +337,13 @@ namespace RalraLor
                     (
                     "Caught Management Exception in the first iteration:\n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
                     EventLogEntryType.Warning,
-                    (int)EventId.NetworkAdapterFailure
+                    EventId.NetworkAdapterFailure
                     );
             }
 
             if (nonVirtualMac.Length == 0 && virtualMac.Length == 0)
             {
-                EventLogHelper.WriteEntry("Did not find a public NIC of any sort", EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                EventLogHelper.WriteEntry("Did not find a public NIC of any sort", EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                 return objectList;
             }
 
@@ -352,14 +352,14 @@ namespace RalraLor
                 EventLogHelper.WriteEntry(
                     String.Format("Found a public NIC {0} with IP Addresses {1}", nonVirtualMac, ipAddress),
                     EventLogEntryType.Information,
-                    (int)EventId.NetworkAdapterInformation);
+                    EventId.NetworkAdapterInformation);
             }
             else
             {
                 EventLogHelper.WriteEntry(
                     String.Format("Found a public NIC {0} but it had no IP addressses assigned.", virtualMac),
                     EventLogEntryType.Warning,
-                    (int)EventId.NetworkAdapterInformation);
+                    EventId.NetworkAdapterInformation);
                 // With no addressed adapter found, the fallback MAC is used for the second pass.
                 nonVirtualMac = virtualMac;
             }
@@ -389,13 +389,13 @@ namespace RalraLor
                 EventLogHelper.WriteEntry(
                     "Caught Management Exception in the second iteration:\n" + mgtExc.Message + Environment.NewLine + mgtExc.StackTrace,
                     EventLogEntryType.Warning,
-                    (int)EventId.NetworkAdapterFailure);
+                    EventId.NetworkAdapterFailure);
 
             }
             if (objectList.Count == 0)
             {
                 EventLogHelper.WriteEntry("Did not find a public NIC.  Management object count is zero",
-                    EventLogEntryType.Error, (int)EventId.NetworkAdapterFailure);
+                    EventLogEntryType.Error, EventId.NetworkAdapterFailure);
             }
 
             return objectList;
@@ -529,7 +529,7 @@ namespace RalraLor
         {
             EventLogHelper.WriteEntry(message, 
                                         EventLogEntryType.Information, 
-                                        (int)EventId.NetworkAdapterInformation);
+                                        EventId.NetworkAdapterInformation);
         }
     }
 }
