@@ -169,11 +169,9 @@ namespace RalraLor
                     }
                 }
 
-                string msg;
-
-                msg = string.Format(
-                    "Cannot find a NIC that has the mac address of {0}", macAddress);
-                EventLogHelper.WriteEntry(msg, EventLogEntryType.Error, EventId.None);
+                EventLogHelper.WriteEntry(
+                    string.Format("Cannot find a NIC that has the mac address of {0}", macAddress),
+                    EventLogEntryType.Error, EventId.None);
                 return true;
             }
             catch (System.Net.NetworkInformation.NetworkInformationException ex)
@@ -189,11 +187,9 @@ namespace RalraLor
 
 			//should not get here unless an exception was thrown and caught
             //trace it
-            string msg1;
-
-            msg1 = string.Format(
-                "Cannot find a NIC that has the mac address of {0}", macAddress);
-            EventLogHelper.WriteEntry(msg1, EventLogEntryType.Error, EventId.None);
+            EventLogHelper.WriteEntry(
+                string.Format("Cannot find a NIC that has the mac address of {0}", macAddress),
+                EventLogEntryType.Error, EventId.None);
             return true;
          
           
@@ -248,10 +244,9 @@ namespace RalraLor
         /// </summary>
         public static IList<ManagementObject> GetManagementObjectsForFirstPublicNic()
         {
-            string s;
             //Construct a list of the MAC addresses and prefixes of private NICs
 
-			List<string> privateMacAddresses = new List<string>(new List<string>());
+			List<string> privateMacAddresses = new List<string>();
 
 			privateMacAddresses.Add("00:30:D3:04:0F:72");
  
@@ -276,8 +271,7 @@ namespace RalraLor
 			// Only IOException is caught; a missing file just leaves the built-in list unchanged.
 			if(AddPrivateMacFromFile(privateMacAddresses))
 				{
-					s= "Private MAC address file found and read.";
-					EventLogHelper.WriteEntry(s, EventLogEntryType.Information, EventId.NetworkAdapterInformation);
+					EventLogHelper.WriteEntry("Private MAC address file found and read.", EventLogEntryType.Information, EventId.NetworkAdapterInformation);
 				}
 
 		    }
