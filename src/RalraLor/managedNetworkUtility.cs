@@ -284,7 +284,7 @@ namespace RalraLor
 
             IList<ManagementObject> objectList = new List<ManagementObject>();
             string ipAddress = string.Empty;
-            string virtualMac = string.Empty;
+            string fallbackMac = string.Empty;
             string nonVirtualMac = string.Empty;
 
             ManagementObjectSearcher wmiObj;
@@ -300,9 +300,9 @@ namespace RalraLor
                     // makes the prefix match work.
                     string macAddress = ((string)objMO.GetPropertyValue("MacAddress")).ToUpper();
                     bool isVirtual = false;
-                    foreach (string s1 in privateMacAddresses)
+                    foreach (string privateMac in privateMacAddresses)
                     {
-                        if (macAddress.StartsWith(s1, StringComparison.OrdinalIgnoreCase))
+                        if (macAddress.StartsWith(privateMac, StringComparison.OrdinalIgnoreCase))
                         {
                             isVirtual = true;
                             break;
@@ -313,7 +313,7 @@ namespace RalraLor
                     {
                         // Remembers the last non-private adapter, even one without a usable
                         // address, as a fallback.
-                        virtualMac = macAddress;
+                        fallbackMac = macAddress;
 
                         string[] ipAddressArray = (string[])objMO["IPAddress"];
                         if (ipAddressArray != null && ipAddressArray.Length > 0 && ipAddressArray[0] != "0.0.0.0")
@@ -335,7 +335,7 @@ namespace RalraLor
                     );
             }
 
-            if (nonVirtualMac.Length == 0 && virtualMac.Length == 0)
+            if (nonVirtualMac.Length == 0 && fallbackMac.Length == 0)
             {
                 EventLogHelper.WriteEntry("Did not find a public NIC of any sort", EventLogEntryType.Error, EventId.NetworkAdapterFailure);
                 return objectList;
@@ -351,11 +351,11 @@ namespace RalraLor
             else
             {
                 EventLogHelper.WriteEntry(
-                    String.Format("Found a public NIC {0} but it had no IP addressses assigned.", virtualMac),
+                    String.Format("Found a public NIC {0} but it had no IP addressses assigned.", fallbackMac),
                     EventLogEntryType.Warning,
                     EventId.NetworkAdapterInformation);
                 // With no addressed adapter found, the fallback MAC is used for the second pass.
-                nonVirtualMac = virtualMac;
+                nonVirtualMac = fallbackMac;
             }
 
 
