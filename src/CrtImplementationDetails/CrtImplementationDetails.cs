@@ -119,15 +119,13 @@ namespace CrtImplementationDetails
         [System.Security.SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool @lockTaken = false;
+            bool lockTaken = false;
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
-
                 // The lockTaken form lets the finally block release the lock only when it was
                 // actually acquired.
-                System.Threading.Monitor.Enter(@lock, ref @lockTaken);
+                System.Threading.Monitor.Enter(@lock, ref lockTaken);
 
                 // The handler is prepared up front so that calling it during unload needs no JIT
                 // work.
@@ -136,7 +134,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (@lockTaken)
+                if (lockTaken)
                 {
                     System.Threading.Monitor.Exit(@lock);
                 }
@@ -165,13 +163,11 @@ namespace CrtImplementationDetails
         [System.Security.SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool @lockTaken = false;
+            bool lockTaken = false;
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
-
-                System.Threading.Monitor.Enter(@lock, ref @lockTaken);
+                System.Threading.Monitor.Enter(@lock, ref lockTaken);
 
                 // The Stack enumerates from the most recent push, so handlers run in reverse order
                 // of registration.
@@ -194,7 +190,7 @@ namespace CrtImplementationDetails
             }
             finally
             {
-                if (@lockTaken)
+                if (lockTaken)
                 {
                     System.Threading.Monitor.Exit(@lock);
                 }
